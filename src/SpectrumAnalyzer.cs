@@ -745,9 +745,8 @@ namespace TSA2018
                 // Resetting the offset after a successful send makes the next read start at the
                 // beginning of the ring of receive slots.
                 AddressOffset = 0;
+                return (UInt16)VSA2017VirtualCOM.ErrorType.NoError;
             }
-            // The result is the UnknowError code whether or not the write succeeded, so callers
-            // cannot use the returned value to tell success from failure.
             return (UInt16)VSA2017VirtualCOM.ErrorType.UnknowError;
         }
 
@@ -768,7 +767,7 @@ namespace TSA2018
             return Win32.Kernel.WriteFile(_handle, txBufferIntPtr, _txBufferSize, ref nByteWrote, ref gOverLapped);
         }
 
-        private Boolean SendCalibrationFile(string _FilePath)
+        public Boolean SendCalibrationFile(string _FilePath)
         {
             byte[] txBuffer = new byte[VSA2017VirtualCOM.txBufferMaxSize];
             if (ReadCalibrationFile(_FilePath,ref txBuffer))
