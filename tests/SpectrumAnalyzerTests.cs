@@ -12,6 +12,8 @@ public class SpectrumAnalyzerTests
     const double CarrierFrequency = 1500000000;
     const double CarrierLevel = -30;
     const ushort NoError = 0;
+    const ushort RbwIndexError = 3;
+    const ushort LowpassFilterRegisterError = 4;
 
     static SpectrumAnalyzer OpenAt(UInt64 span)
     {
@@ -154,9 +156,9 @@ public class SpectrumAnalyzerTests
     public void RejectsAnRbwIndexAboveTheList()
     {
         SpectrumAnalyzer analyzer = OpenAt(100000000);
-        Assert.Equal(3, analyzer.SetManulRbw(6));
+        Assert.Equal(RbwIndexError, analyzer.SetManulRbw(6));
         analyzer.SetSpan(1000000, true);
-        Assert.Equal(3, analyzer.SetManulRbw(4));
+        Assert.Equal(RbwIndexError, analyzer.SetManulRbw(4));
     }
 
     [Fact]
@@ -181,7 +183,7 @@ public class SpectrumAnalyzerTests
         Assert.Equal(NoError, analyzer.SetIQ(true, 5));
         Assert.True(analyzer.IsExternalIQ());
         Assert.Equal(5, analyzer.GetLowpassFilterBandwidthCurrentIndex());
-        Assert.Equal(4, analyzer.SetIQ(true, bandwidths.Length));
+        Assert.Equal(LowpassFilterRegisterError, analyzer.SetIQ(true, bandwidths.Length));
         Assert.Equal(NoError, analyzer.SetIQ(false, 0));
         Assert.False(analyzer.IsExternalIQ());
         Assert.Equal(28, analyzer.GetLowpassFilterBandwidthCurrentIndex());
@@ -243,6 +245,7 @@ public class SpectrumAnalyzerTests
     public void ReceiveRingWrapsAfterItsLastSlot()
     {
         SpectrumAnalyzer analyzer = OpenAt(1000000);
+        // Nine reads go twice round the ring of four slots.
         for (int i = 0; i < 9; i++)
         {
             AssertCarrier(analyzer, CarrierFrequency, CarrierLevel);
