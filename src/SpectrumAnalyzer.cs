@@ -246,9 +246,7 @@ namespace TSA2018
             {
                 if (VSA2017.Get_Dongle_Working_Mode(curTSADongle) == VSA2017.DongleWorkingMode.PLL)
                 {
-                    // Only the upper end is checked. A negative index is not rejected here and
-                    // goes on to the later calls.
-                    if (rbwIndex >= VSA2017.PLLRBW.Length) return Convert.ToUInt16(VSA2017VirtualCOM.ErrorType.RBW_Index_Error);
+                    if (rbwIndex < 0 || rbwIndex >= VSA2017.PLLRBW.Length) return Convert.ToUInt16(VSA2017VirtualCOM.ErrorType.RBW_Index_Error);
                     curTSADongle.VSA2017Para.AutoRBWOfPLL = false;
                     curTSADongle.VSA2017Para.RBWIndexOfPLL = rbwIndex;
                     VSA2017.Set_PLL_RBW(ref curTSADongle, curTSADongle.VSA2017Para.RBWIndexOfPLL);
@@ -257,7 +255,7 @@ namespace TSA2018
                 }
                 else
                 {
-                    if (rbwIndex >= VSA2017.FFTRBW.Length) return Convert.ToUInt16(VSA2017VirtualCOM.ErrorType.RBW_Index_Error);
+                    if (rbwIndex < 0 || rbwIndex >= VSA2017.FFTRBW.Length) return Convert.ToUInt16(VSA2017VirtualCOM.ErrorType.RBW_Index_Error);
                     curTSADongle.VSA2017Para.AutoRBWOfFFT = false;
                     // Window parameters are numbered from 1 and RBW indexes from 0, so index 0
                     // selects window 1. GetRbwCurrentIndex undoes this by subtracting 1.
@@ -300,7 +298,7 @@ namespace TSA2018
                 else
                 {
                     string[] lpfBandwidth = VSA2017.Get_Lowpass_Filter_Bandwidth_Array();
-                    if (iqIndex >= lpfBandwidth.Length) return Convert.ToUInt16(VSA2017VirtualCOM.ErrorType.Max2112_Lowpass_Filter_Register_Error);
+                    if (iqIndex < 0 || iqIndex >= lpfBandwidth.Length) return Convert.ToUInt16(VSA2017VirtualCOM.ErrorType.Max2112_Lowpass_Filter_Register_Error);
                     // The register value is the list index plus the lowest legal register value,
                     // so index 0 maps to Max2112LPFMinValue. GetLowpassFilterBandwidthCurrentIndex
                     // reverses this.
@@ -625,7 +623,7 @@ namespace TSA2018
                         // dB; e.g. bytes 00 01 00 00 give 256, and 10*log10(256) is about 24.08 dB
                         // before the reference, offset and amplitude are applied. A count of zero
                         // gives negative infinity.
-                        double rawValue = 10 * Math.Log10((double)(rxBuffer[k * 4 + singleDataOffset] + rxBuffer[k * 4 + 1 + singleDataOffset] * 256 + rxBuffer[k * 4 + 2 + singleDataOffset] * 256 * 256 + rxBuffer[k * 4 + 3 + singleDataOffset] * 256 * 256 * 256)) - referenceValue  + _TSADongle.VSA2017Para.AmplitudeOffset;
+                        double rawValue = 10 * Math.Log10((double)(rxBuffer[k * 4 + singleDataOffset] + rxBuffer[k * 4 + 1 + singleDataOffset] * 256 + rxBuffer[k * 4 + 2 + singleDataOffset] * 256 * 256 + (UInt32)rxBuffer[k * 4 + 3 + singleDataOffset] * 256 * 256 * 256)) - referenceValue  + _TSADongle.VSA2017Para.AmplitudeOffset;
                         rawData[k] = rawValue + _TSADongle.VSA2017Para.Amplitude;
                     }
                     else if (isData == 0)
@@ -755,8 +753,8 @@ namespace TSA2018
             Win32.OVERLAPPED gOverLapped = new Win32.OVERLAPPED();
             GCHandle txBufferHandle;
             IntPtr txBufferIntPtr = IntPtr.Zero;
-            // The transmit buffer is pinned for the overlapped write. The handle is never freed
-            // here, so each send leaves one pinned array behind.
+            // The transmit buffer is pinned for the write and freed once WriteFile has returned
+            // (the port is not opened for overlapped I/O).
             txBufferHandle = GCHandle.Alloc(_txBuffer, GCHandleType.Pinned);
             txBufferIntPtr = txBufferHandle.AddrOfPinnedObject();
             int nByteWrote = 0;
@@ -764,7 +762,9 @@ namespace TSA2018
             // The mask 0x0F aborts pending reads and writes and clears both queues, so stale sweep
             // data is dropped before each command.
             Win32.Kernel.PurgeComm(_handle, 0x0F);
-            return Win32.Kernel.WriteFile(_handle, txBufferIntPtr, _txBufferSize, ref nByteWrote, ref gOverLapped);
+            int result = Win32.Kernel.WriteFile(_handle, txBufferIntPtr, _txBufferSize, ref nByteWrote, ref gOverLapped);
+            txBufferHandle.Free();
+            return result;
         }
 
         public Boolean SendCalibrationFile(string _FilePath)
@@ -795,7 +795,7 @@ namespace TSA2018
                 // header in front of them. Each value is stored as 2 bytes, low byte first.
                 int lineIndex = 6;
                 int rowIndex = 0;
-                StreamReader sr = new StreamReader(filePath);
+                using StreamReader sr = new StreamReader(filePath);
                 do
                 {
                     String line = sr.ReadLine();

@@ -197,6 +197,13 @@ public class SpectrumAnalyzerTests
         Assert.True(analyzer.TriggerIsOn());
         Assert.Equal(NoError, analyzer.SetTrigger(false));
         Assert.False(analyzer.TriggerIsOn());
+        // Each command pins its transmit buffer only while it is written.
+        for (int i = 0; i < 100; i++)
+        {
+            analyzer.SetTrigger(false);
+        }
+        GC.Collect();
+        Assert.InRange(GC.GetGCMemoryInfo().PinnedObjectsCount, 0, 50);
     }
 
     [Fact]
