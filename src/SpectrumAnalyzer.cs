@@ -14,7 +14,7 @@ namespace TSA2018
 {
     public class SpectrumAnalyzer
     {
-        private int PointMaxValue = (int)VSA2017.PointsMaxValue;
+        private int PointMaxValue = VSA2017.PointsMaxValue;
         private static int RxBufferMaxValue = VSA2017VirtualCOM.SingleRxBufferMaxSize * VSA2017VirtualCOM.RxBufferTotal;
         private byte[] RxBuffer = new byte[RxBufferMaxValue];
         private GCHandle RxBufferHandle;
@@ -504,7 +504,7 @@ namespace TSA2018
 
         public int GetLowpassFilterBandwidthCurrentIndex()
         {
-            return Convert.ToInt32(curTSADongle.VSA2017Para.ptlMax2112LowpassFilterRegister - VSA2017.Max2112LPFMinValue);
+            return curTSADongle.VSA2017Para.ptlMax2112LowpassFilterRegister - VSA2017.Max2112LPFMinValue;
         }
 
         public string[] GetDetectorTypeDesc()
@@ -546,7 +546,7 @@ namespace TSA2018
                 for (int i = VSA2017.PLLRBW.GetLowerBound(0); i < VSA2017.PLLRBW.Length; i++)
                 {
                     string rbwUnit = UnitConversion.ReturnPerfertUnit(UnitConversion.UnitType.Frequency, VSA2017.PLLRBW[i]);
-                    rbwArray.Add(UnitConversion.ReturnValueWithUnit(Convert.ToUInt64(VSA2017.PLLRBW[i]), rbwUnit) + rbwUnit);
+                    rbwArray.Add(UnitConversion.ReturnValueWithUnit(VSA2017.PLLRBW[i], rbwUnit) + rbwUnit);
                 }
             }
             else
@@ -568,7 +568,7 @@ namespace TSA2018
             }
             else
             {
-                return Convert.ToInt32(curTSADongle.VSA2017Para.RBWWindowParameterOfFFT) - 1;
+                return curTSADongle.VSA2017Para.RBWWindowParameterOfFFT - 1;
             }
         }
 
@@ -613,7 +613,7 @@ namespace TSA2018
 
             if (Is_Correct_Packet(addressOffset, rxDataLength, rxBuffer, dataLength))
             {
-                int isData = (int)rxBuffer[addressOffset + (int)VSA2017VirtualCOM.RxPacketBit.IsPowerData];
+                int isData = rxBuffer[addressOffset + (int)VSA2017VirtualCOM.RxPacketBit.IsPowerData];
                 int singleDataOffset = addressOffset + (int)VSA2017VirtualCOM.RxPacketBit.Data;
                 for (int k = 0; k < dataPoints; k++)
                 {
@@ -623,7 +623,7 @@ namespace TSA2018
                         // dB; e.g. bytes 00 01 00 00 give 256, and 10*log10(256) is about 24.08 dB
                         // before the reference, offset and amplitude are applied. A count of zero
                         // gives negative infinity.
-                        double rawValue = 10 * Math.Log10((double)(rxBuffer[k * 4 + singleDataOffset] + rxBuffer[k * 4 + 1 + singleDataOffset] * 256 + rxBuffer[k * 4 + 2 + singleDataOffset] * 256 * 256 + (UInt32)rxBuffer[k * 4 + 3 + singleDataOffset] * 256 * 256 * 256)) - referenceValue  + _TSADongle.VSA2017Para.AmplitudeOffset;
+                        double rawValue = 10 * Math.Log10(rxBuffer[k * 4 + singleDataOffset] + rxBuffer[k * 4 + 1 + singleDataOffset] * 256 + rxBuffer[k * 4 + 2 + singleDataOffset] * 256 * 256 + (UInt32)rxBuffer[k * 4 + 3 + singleDataOffset] * 256 * 256 * 256) - referenceValue  + _TSADongle.VSA2017Para.AmplitudeOffset;
                         rawData[k] = rawValue + _TSADongle.VSA2017Para.Amplitude;
                     }
                     else if (isData == 0)
