@@ -591,7 +591,7 @@ namespace TSA2018
             // The read targets the pinned buffer at the current slot, so GetUSBDongleHandle must
             // have succeeded first; before that, RxBufferIntPtr is zero. A short read leaves the
             // offset where it was and returns false.
-            int checkValue = Win32.Kernel.ReadFile(curTSADongle.USBDongleInfo.DeviceHandle, RxBufferIntPtr + AddressOffset, rxDataLength, ref numOfByteRead, ref gOverLapped);
+            Win32.Kernel.ReadFile(curTSADongle.USBDongleInfo.DeviceHandle, RxBufferIntPtr + AddressOffset, rxDataLength, ref numOfByteRead, ref gOverLapped);
             if(numOfByteRead == rxDataLength)
             {
                 GetOneSeriesOfData(curTSADongle, RxBuffer, rxDataLength, ref AddressOffset, ref rawData, ref rawDataLength);
@@ -751,12 +751,10 @@ namespace TSA2018
         private int Send_Command_Packet(IntPtr _handle, byte[] _txBuffer, UInt16 _txBufferSize)
         {
             Win32.OVERLAPPED gOverLapped = new Win32.OVERLAPPED();
-            GCHandle txBufferHandle;
-            IntPtr txBufferIntPtr = IntPtr.Zero;
             // The transmit buffer is pinned for the write and freed once WriteFile has returned
             // (the port is not opened for overlapped I/O).
-            txBufferHandle = GCHandle.Alloc(_txBuffer, GCHandleType.Pinned);
-            txBufferIntPtr = txBufferHandle.AddrOfPinnedObject();
+            GCHandle txBufferHandle = GCHandle.Alloc(_txBuffer, GCHandleType.Pinned);
+            IntPtr txBufferIntPtr = txBufferHandle.AddrOfPinnedObject();
             int nByteWrote = 0;
 
             // The mask 0x0F aborts pending reads and writes and clears both queues, so stale sweep
