@@ -87,15 +87,15 @@ namespace TSA2018
 
         public int GetPointNumber()
         {
-            if (curTSADongle.VSA2017Para.DongleWorkingMode == 0x00)
+            if (curTSADongle.VSA2017Para.DongleWorkingMode == (byte)VSA2017.DongleWorkingMode.PLL)
             {
                 return curTSADongle.VSA2017Para.ptlTxPoints;
             }
             else
             {
-                // In non-zero working modes the trace always has 461 points, whatever ptlTxPoints
+                // In FFT mode the trace always has FFTDisplayPoints points, whatever ptlTxPoints
                 // holds.
-                return 461;
+                return VSA2017.FFTDisplayPoints;
             }
         }
 
