@@ -613,11 +613,11 @@ namespace TSA2018
 
             if (Is_Correct_Packet(addressOffset, rxDataLength, rxBuffer, dataLength))
             {
-                int isData = rxBuffer[addressOffset + (int)VSA2017VirtualCOM.RxPacketBit.IsPowerData];
+                int isPowerData = rxBuffer[addressOffset + (int)VSA2017VirtualCOM.RxPacketBit.IsPowerData];
                 int singleDataOffset = addressOffset + (int)VSA2017VirtualCOM.RxPacketBit.Data;
                 for (int k = 0; k < dataPoints; k++)
                 {
-                    if (isData == 1)
+                    if (isPowerData == 1)
                     {
                         // Each power sample is a 4-byte little-endian unsigned count converted to
                         // dB; e.g. bytes 00 01 00 00 give 256, and 10*log10(256) is about 24.08 dB
@@ -626,7 +626,7 @@ namespace TSA2018
                         double rawValue = 10 * Math.Log10(rxBuffer[k * 4 + singleDataOffset] + rxBuffer[k * 4 + 1 + singleDataOffset] * 256 + rxBuffer[k * 4 + 2 + singleDataOffset] * 256 * 256 + (UInt32)rxBuffer[k * 4 + 3 + singleDataOffset] * 256 * 256 * 256) - referenceValue  + _TSADongle.VSA2017Para.AmplitudeOffset;
                         rawData[k] = rawValue + _TSADongle.VSA2017Para.Amplitude;
                     }
-                    else if (isData == 0)
+                    else if (isPowerData == 0)
                     {
                         iPoint[k] = (Int16)(rxBuffer[k * 4 + singleDataOffset] + rxBuffer[k * 4 + 1 + singleDataOffset] * 256);
                         qPoint[k] = (Int16)(rxBuffer[k * 4 + 2 + singleDataOffset] + rxBuffer[k * 4 + 3 + singleDataOffset] * 256);
@@ -635,7 +635,7 @@ namespace TSA2018
 
                 // IQ packets become a trace only with no demodulation and ScanMode 0. Otherwise
                 // rawData and rawDataLength keep their previous values.
-                if (isData == 0)
+                if (isPowerData == 0)
                 {   //if true, data is IQ mode
                     if (demodulationMode == Convert.ToByte(VSA2017.DemodulationMode.Null))
                     {
@@ -646,8 +646,8 @@ namespace TSA2018
                         }
                     }
                 }
-                else if (isData == 1)
-                {   //if true, data is magnititude
+                else if (isPowerData == 1)
+                {   //if true, data is magnitude
                     rawDataLength = dataPoints;
                 }
 
@@ -791,7 +791,7 @@ namespace TSA2018
                 Boolean isValid = true;
                 // Calibration values are written starting at byte 6, which leaves the packet
                 // header in front of them. Each value is stored as 2 bytes, low byte first.
-                int lineIndex = 6;
+                int bufferIndex = 6;
                 int rowIndex = 0;
                 using StreamReader sr = new StreamReader(filePath);
                 do
@@ -824,8 +824,8 @@ namespace TSA2018
                             // makes the method return false.
                             if (Convert.ToUInt16(data[k]) <= VSA2017.CalibrationDataMaxValue)
                             {
-                                txBuffer[lineIndex++] = Convert.ToByte(Convert.ToUInt16(data[k]) & 0xFF);
-                                txBuffer[lineIndex++] = Convert.ToByte((Convert.ToUInt16(data[k]) >> 8) & 0xFF);
+                                txBuffer[bufferIndex++] = Convert.ToByte(Convert.ToUInt16(data[k]) & 0xFF);
+                                txBuffer[bufferIndex++] = Convert.ToByte((Convert.ToUInt16(data[k]) >> 8) & 0xFF);
                             }
                             else
                             {
